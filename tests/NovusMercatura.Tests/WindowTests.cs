@@ -92,7 +92,9 @@ public class WindowTests(AppWindow app) : IClassFixture<AppWindow>
     }
 
     [Fact]
-    public void RelayRefusesOtherMethodsAndLargeBodies() {
+    public void RelayForwardsTheQueryAndRefusesOtherMethodsAndLargeBodies() {
+        Assert.StartsWith("200 application/json {\"providers\":[",
+            app.Fetch("'/novus.php?route=/auth/providers'"));
         Assert.StartsWith("405 application/json", app.Fetch("'/novus.php?route=/x', {method: 'PATCH'}"));
         Assert.StartsWith("413 application/json",
             app.Fetch("'/novus.php?route=/x', {method: 'POST', body: new Uint8Array(8 * 1024 * 1024 + 1)}"));
@@ -121,5 +123,11 @@ public class EndpointTests
     public void RelayAnswers503ForAnUnreachableEndpoint() {
         using var closed = new AppWindow("https://localhost:1/novus.php");
         Assert.StartsWith("503 application/json", closed.Fetch("'/novus.php?route=/auth/providers'"));
+    }
+
+    [Fact]
+    public void RelayAnswers502ForAnAnswerWithoutJson() {
+        using var missing = new AppWindow("https://localhost:8443/missing.php");
+        Assert.StartsWith("502 application/json", missing.Fetch("'/novus.php?route=/auth/providers'"));
     }
 }
