@@ -24,6 +24,15 @@ public class ProgramTests
     }
 
     [Fact]
+    public void SmokeTestWalksTheScreensAndCapturesThem() {
+        var (code, report, folder) = RunSmokeTest();
+        Assert.Equal(0, code);
+        Assert.StartsWith("PASS:", report);
+        Assert.True(File.Exists(Path.Combine(folder, "windows-prelaunch.png")));
+        Assert.True(File.Exists(Path.Combine(folder, "windows-market.png")));
+    }
+
+    [Fact]
     public void SmokeTestReportsAnInvalidEndpoint() {
         var (code, report, _) = RunSmokeTest("{\"endpoint\": \"http://localhost:8443/novus.php\"}");
         Assert.Equal(1, code);
