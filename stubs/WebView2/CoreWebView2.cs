@@ -58,6 +58,9 @@ public sealed class CoreWebView2Environment
     }
 }
 
+/// <summary>
+/// Headless Chromium shows none of these parts, so the flags only hold what the app sets.
+/// </summary>
 public sealed class CoreWebView2Settings
 {
     public bool AreHostObjectsAllowed { get; set; } = true;
@@ -140,7 +143,7 @@ public sealed class CoreWebView2
     void Handle(string method, JsonElement parameters) {
         string Text(string name) => parameters.GetProperty(name).GetString()!;
         switch (method) {
-        case "Network.requestWillBeSent":
+        case "Network.requestWillBeSent" when parameters.GetProperty("type").GetString() == "Document":
             gestures[Text("requestId")] = parameters.TryGetProperty("hasUserGesture", out var gesture) &&
                 gesture.GetBoolean();
             break;
