@@ -143,7 +143,8 @@ public sealed class CoreWebView2
     void Handle(string method, JsonElement parameters) {
         string Text(string name) => parameters.GetProperty(name).GetString()!;
         switch (method) {
-        case "Network.requestWillBeSent" when parameters.GetProperty("type").GetString() == "Document":
+        case "Network.requestWillBeSent" when parameters.TryGetProperty("type", out var type) &&
+                type.GetString() == "Document":
             gestures[Text("requestId")] = parameters.TryGetProperty("hasUserGesture", out var gesture) &&
                 gesture.GetBoolean();
             break;
