@@ -10,7 +10,7 @@ namespace NovusMercatura.Tests;
 public sealed class AppWindow : IDisposable
 {
     /// <summary>
-    /// Every window runs on this one UI thread: Mono's WinForms posts awaits to its first UI thread.
+    /// Every window runs on this one UI thread: under Mono's WinForms, awaits on a second one never resumed.
     /// </summary>
     static readonly Control ui = StartUiThread();
     readonly MarketplaceWindow window;
