@@ -55,8 +55,10 @@ public class WebView2 : Control
     }
 
     protected override void Dispose(bool disposing) {
-        if (disposing) view?.Environment.Close();
-        frame?.Dispose();
+        if (disposing) {
+            view?.Environment.Close();
+            frame?.Dispose();
+        }
         base.Dispose(disposing);
     }
 }
