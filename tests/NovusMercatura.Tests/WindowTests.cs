@@ -106,6 +106,8 @@ public class WindowTests(AppWindow app) : IClassFixture<AppWindow>
         app.Until("location.href = 'https://example.org/'");
         Thread.Sleep(1000);
         Assert.Equal("\"/app/index.html\"", app.Run("location.pathname"));
+        app.Until("location.href = '/app/?demo=1'");
+        app.Until("location.pathname + location.search === '/app/index.html?demo=1'");
         app.Until("location.href = '/demo/index.html'");
         app.Until("location.pathname === '/demo/index.html'");
         Assert.Equal("true", app.Run(
